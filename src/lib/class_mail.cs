@@ -1,0 +1,20 @@
+using System.Web;
+using System.Net.Mail;
+
+namespace agilent_test.lib
+{
+      public class class_mail
+      {
+            public static void sendMail(string to, string subject, string body)
+            {
+                try {
+                    MailMessage message = new MailMessage("noreply@labmail.example", to, subject, body);
+                    SmtpClient client = new SmtpClient("smtp.labmail.example", 25);
+                    client.Send(message);
+                }catch (SmtpException)
+                {
+
+                }
+            }
+      }
+}
