@@ -64,6 +64,7 @@ namespace agilent_test.admin
             string jdata = dataLab.Value.ToString();
             List<lib.oneLab> output = JsonConvert.DeserializeObject<List<lib.oneLab>>(jdata);
             bool sentMail = System.Convert.ToBoolean(sendMail.Checked);
+            bool booked = true;
 
             foreach (lib.oneLab o in output) { 
                 if(o.MereniID > 0)
@@ -76,10 +77,11 @@ namespace agilent_test.admin
                         {
                             string output3 =
                             DataConn.bookUser(o.MereniID, a, sentMail, o.newUser, System.Convert.ToString(o.startTime), System.Convert.ToString(o.endTime));
-                            if (output3 == "ok")
-                                Server.Transfer("./index.aspx");
-                            else
+                            if (output3 != "ok")
+                            {
                                 log.showLog(output3, "danger");
+                                booked = false;
+                            }
                             
                         }
                     }
@@ -87,14 +89,17 @@ namespace agilent_test.admin
                     {
                         string output2 =
                         DataConn.bookUser(o.MereniID, o.user.Key, sentMail, o.user.Value, System.Convert.ToString(o.startTime), System.Convert.ToString(o.endTime));
-                        if (output2 == "ok")
-                            Server.Transfer("./index.aspx");
-                        else
+                        if (output2 != "ok")
+                        {
                             log.showLog(output2, "danger");
+                            booked = false;
+                        }
                     }
                     
                 }
             }
+            if (booked)
+                Server.Transfer("./index.aspx");
         }
     }
 }

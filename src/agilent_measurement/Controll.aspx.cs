@@ -25,6 +25,10 @@ namespace agilent_measurement
                 nonce.Value = Session["Nonce"].ToString();
             }
             userName.Value = Session["User"].ToString();
+
+            System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> list = devices.showDevices("~/App_Data/devices.xml");
+            list.AddRange(devices.findRsrc());
+            dataDevices.Attributes["ng-init"] = "devices =" + Newtonsoft.Json.JsonConvert.SerializeObject(list) + "; ";
         }
 
         protected void users_controll_Click(object sender, EventArgs e)

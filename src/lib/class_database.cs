@@ -273,7 +273,7 @@ namespace agilent_test.lib
                             string domain = System.Web.HttpContext.Current.Request.Url.Host;
                             class_mail.sendMail(mail,
                                     "Máte naplánováno nové měření.",
-                                    "Máte naplánováno nové měření. V ???. V tento čas se přihlašte pod svým účtem na adrese: " + domain);
+                                    "Máte naplánováno nové měření. V " + StartTime + " - " + EndTime + ". V tento čas se přihlašte pod svým účtem na adrese: " + domain);
                         }
                         return "ok";
                     }

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="agilent_test.Global" Language="C#" %>
