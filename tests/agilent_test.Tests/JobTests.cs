@@ -144,7 +144,7 @@ namespace agilent_test.Tests
         }
 
         [Fact]
-        public void Job05_FollowAndCancel_StopsTheRestOfTheRun()
+        public async Task Job05_FollowAndCancel_StopsTheRestOfTheRun()
         {
             Browser b = Admin();
             var run = Task.Run(() => Run(b, Loop("v", 1, 40, Text(Instrument, "VOLT %v%"), new { type = "delay", delay = 100 })));
@@ -153,7 +153,7 @@ namespace agilent_test.Tests
                 actual = (string)b.Service("getActualCommand", new { nonce = b.Nonce });
             Assert.Matches("^VOLT \\d+$", actual);
             Assert.True((bool)b.Service("Cancel", new { nonce = b.Nonce }));
-            int rows = ((JObject)run.Result[0]["childs"][0]["output"]).Count - 1;
+            int rows = ((JObject)(await run)[0]["childs"][0]["output"]).Count - 1;
             Assert.InRange(rows, 1, 39);
         }
 
