@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using Newtonsoft.Json;
 
 namespace agilent_measurement
 {
@@ -26,9 +28,9 @@ namespace agilent_measurement
             }
             userName.Value = Session["User"].ToString();
 
-            System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> list = devices.showDevices("~/App_Data/devices.xml");
+            List<KeyValuePair<string, string>> list = devices.showDevices("~/App_Data/devices.xml");
             list.AddRange(devices.findRsrc());
-            dataDevices.Attributes["ng-init"] = "devices =" + Newtonsoft.Json.JsonConvert.SerializeObject(list) + "; ";
+            dataDevices.Attributes["ng-init"] = "devices =" + JsonConvert.SerializeObject(list) + "; ";
         }
 
         protected void users_controll_Click(object sender, EventArgs e)
