@@ -43,7 +43,7 @@ def done(token, status, count=0):
 def column_type(values):
     value = next((v for v in values if v is not None), '')
     if isinstance(value, int):
-        return b'\x26\x04' if all(v is None or -2**31 <= v < 2**31 for v in values) else b'\x26\x08'
+        return b'\x26\x04'
     if isinstance(value, datetime.datetime):
         return b'\x6f\x08'
     return b'\xe7' + struct.pack('<H', 8000) + COLLATION
@@ -51,7 +51,7 @@ def column_type(values):
 
 def encode(kind, value):
     if kind[0] == 0x26:
-        return b'\x00' if value is None else bytes([kind[1]]) + value.to_bytes(kind[1], 'little', signed=True)
+        return b'\x00' if value is None else struct.pack('<Bi', 4, value)
     if kind[0] == 0x6f:
         if value is None:
             return b'\x00'
@@ -107,21 +107,7 @@ def read_param(data, pos):
         value = BASE + datetime.timedelta(days=days, seconds=ticks / 300)
         return name, value.strftime('%Y-%m-%d %H:%M:%S.%f')[:23], pos + 11
     if kind == 0xe7:
-        maxlen, = struct.unpack_from('<H', data, pos + 1)
         pos += 8
-        if maxlen == 0xFFFF:
-            total, = struct.unpack_from('<Q', data, pos)
-            pos += 8
-            if total == 0xFFFFFFFFFFFFFFFF:
-                return name, None, pos
-            chunks = b''
-            while True:
-                size, = struct.unpack_from('<I', data, pos)
-                pos += 4
-                if size == 0:
-                    return name, chunks.decode('utf-16-le'), pos
-                chunks += data[pos:pos + size]
-                pos += size
         size, = struct.unpack_from('<H', data, pos)
         if size == 0xFFFF:
             return name, None, pos + 2
@@ -181,8 +167,6 @@ class Handler(socketserver.BaseRequestHandler):
                         name, value, pos = read_param(data, pos)
                         values.append((name.lstrip('@'), value))
                     self.send(results(db, values[0][1], dict(values[2:]), 0xFF))
-                elif kind == 0x06:
-                    self.send(done(0xFD, 0x20))
         except (EOFError, ConnectionError):
             pass
 
