@@ -26,6 +26,8 @@ namespace agilent_test.admin
         }
         protected void btn_next_Click(object sender, EventArgs e)
         {
+            if (!DataConn.checkRole(Session["User"].ToString(), 2))
+                return;
             double count = System.Convert.ToDouble(ddl_time.SelectedValue.ToString());
             double howMany = System.Convert.ToDouble(tb_count.Text);
             string StartStamp = hf_startTime.Value.ToString();

@@ -49,6 +49,7 @@ namespace agilent_test.admin
             cmd.Connection = sqlcon;
             da.SelectCommand = cmd;
             da.Fill(dt);
+            sqlcon.Close();
             //co naplnit daty
             gv_labs.DataSource = dt;
             gv_labs.DataBind();
@@ -58,7 +59,8 @@ namespace agilent_test.admin
 
         protected void gv_users_RowDeleting(object sender, GridViewDeleteEventArgs e)
         {
-            DataConn.deleteLab(System.Convert.ToInt32(gv_labs.Rows[e.RowIndex].Cells[1].Text));
+            if (DataConn.checkRole(Session["User"].ToString(), 2))
+                DataConn.deleteLab(System.Convert.ToInt32(gv_labs.Rows[e.RowIndex].Cells[1].Text));
             showgrid();
         }
     }

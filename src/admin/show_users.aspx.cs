@@ -49,6 +49,7 @@ namespace agilent_test.admin
             cmd.Connection = sqlcon;
             da.SelectCommand = cmd;
             da.Fill(dt);
+            sqlcon.Close();
             //co naplnit daty
             gv_users.DataSource = dt;
             gv_users.DataBind();
@@ -66,7 +67,8 @@ namespace agilent_test.admin
 
         protected void gv_users_RowDeleting(object sender, GridViewDeleteEventArgs e)
         {
-            DataConn.deleteUser(System.Convert.ToInt32(gv_users.Rows[e.RowIndex].Cells[1].Text));
+            if (DataConn.checkRole(Session["User"].ToString(), 2))
+                DataConn.deleteUser(System.Convert.ToInt32(gv_users.Rows[e.RowIndex].Cells[1].Text));
             showgrid();
         }
     }

@@ -84,6 +84,11 @@ namespace agilent_test.admin
                             }
                             
                         }
+                        else
+                        {
+                            log.showLog(output2, "danger");
+                            booked = false;
+                        }
                     }
                     else
                     {

@@ -59,7 +59,7 @@ namespace agilent_test.lib
                 using (SqlCommand cmd = new SqlCommand("SELECT Role FROM Uzivatele WHERE Name = @Name", dbConnection))
                 {
                     cmd.Parameters.AddWithValue("@Name", Name);
-                    int UserRole = Convert.ToInt32(cmd.ExecuteScalar().ToString());
+                    int UserRole = Convert.ToInt32(cmd.ExecuteScalar());
                     dbConnection.Close();
 
                     if (UserRole >= NeedRole)
@@ -138,7 +138,7 @@ namespace agilent_test.lib
             using (SqlConnection dbConnection = createConnection())
             {
                 dbConnection.Open();
-                using (SqlCommand cmd = new SqlCommand("SELECT MereniID FROM Casy WHERE (StartTime <= @StartTime AND EndTime >= @StartTime) OR (StartTime <= @EndTime AND EndTime >= @EndTime)", dbConnection))
+                using (SqlCommand cmd = new SqlCommand("SELECT MereniID FROM Casy WHERE (StartTime <= @StartTime AND EndTime >= @StartTime) OR (StartTime <= @EndTime AND EndTime >= @EndTime) OR (StartTime >= @StartTime AND EndTime <= @EndTime)", dbConnection))
                 {
                     cmd.Parameters.AddWithValue("@StartTime", start);
                     cmd.Parameters.AddWithValue("@EndTime", end);
@@ -171,7 +171,7 @@ namespace agilent_test.lib
                 using (SqlCommand cmd = new SqlCommand("SELECT StartTime FROM Casy WHERE MereniID = @MereniID", dbConnection))
                 {
                     cmd.Parameters.AddWithValue("@MereniID", MereniID);
-                    string res = cmd.ExecuteScalar().ToString();
+                    string res = cmd.ExecuteScalar()?.ToString();
                     dbConnection.Close();
                     if (res != null)
                         return Convert.ToDateTime(res);
@@ -188,7 +188,7 @@ namespace agilent_test.lib
                 using (SqlCommand cmd = new SqlCommand("SELECT EndTime FROM Casy WHERE MereniID = @MereniID", dbConnection))
                 {
                     cmd.Parameters.AddWithValue("@MereniID", MereniID);
-                    string res = cmd.ExecuteScalar().ToString();
+                    string res = cmd.ExecuteScalar()?.ToString();
                     dbConnection.Close();
                     if (res != null)
                         return Convert.ToDateTime(res);
@@ -386,7 +386,7 @@ namespace agilent_test.lib
             using (SqlConnection dbConnection = createConnection())
             {
                 dbConnection.Open();
-                using (SqlCommand cmd = new SqlCommand("SELECT OptionValue FROM Utils WHERE OptionName = 'HeartBeatTime' OR OptionName = 'HeartBeatName'", dbConnection))
+                using (SqlCommand cmd = new SqlCommand("SELECT OptionValue FROM Utils WHERE OptionName = 'HeartBeatTime' OR OptionName = 'HeartBeatName' ORDER BY OptionName", dbConnection))
                 {
                     SqlDataReader reader = cmd.ExecuteReader();
 

@@ -8,9 +8,9 @@ namespace agilent_test.lib
             public static void sendMail(string to, string subject, string body)
             {
                 try {
-                    MailMessage message = new MailMessage("noreply@labmail.example", to, subject, body);
-                    SmtpClient client = new SmtpClient("smtp.labmail.example", 25);
-                    client.Send(message);
+                    using (MailMessage message = new MailMessage("noreply@labmail.example", to, subject, body))
+                    using (SmtpClient client = new SmtpClient("smtp.labmail.example", 25))
+                        client.Send(message);
                 }catch (SmtpException)
                 {
 

@@ -35,6 +35,7 @@ namespace agilent_test.lib
             foreach (string an in arList)
             {
                 string device = "";
+                log = "";
                 // Aby to nekdy nespadlo na nektere vstupy
                 try
                 {
@@ -44,8 +45,13 @@ namespace agilent_test.lib
                 {
 
                 }
+                catch (COMException)
+                {
 
-                if (device != "")
+                }
+
+                // Zarizeni, ktere neodpovedelo (chyba v log), se nevypisuje.
+                if (device != "" && log == "")
                 {
                     ret.Add(new KeyValuePair<string, string>(device, an));
                 }
@@ -71,13 +77,16 @@ namespace agilent_test.lib
                 // Cteni dat ze zarizeni pres ReadString() bez parametru.
                 // Navratova hordnota readResult se necha cist ze  zarizeni, i pokud je command prazdny.
                 readResult = res.Connection.ReadString();
-                // Odstraneni ";1" a noveho radku z navratove hodnoty.
-                readResult = readResult.Replace(";1", "").Replace("\n", "");
+                // Odstraneni noveho radku a koncoveho ";1" (odpoved na *OPC?) z navratove hodnoty.
+                readResult = readResult.Replace("\n", "");
+                if (readResult.EndsWith(";1"))
+                    readResult = readResult.Substring(0, readResult.Length - 2);
             }
             catch (COMException e)
             {
                 // V pripade vyjimky se vrati zprava vyjimky.
                 readResult = Convert.ToString(e.Message);
+                log = readResult;
             }
             // Navracena hodnota pro Front-end
             return readResult;

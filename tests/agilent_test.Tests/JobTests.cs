@@ -139,6 +139,7 @@ namespace agilent_test.Tests
             Assert.Equal("v", (string)output["head"]["0"]);
             foreach (string v in new[] { "1", "2", "3" })
                 Assert.Equal(v, (string)output[v]["Output"]);
+            Assert.Equal("2;1.5", (string)Run(b, Text(Instrument, "VOLT 2; CURR 1.5; VOLT?; CURR?"))[0]["output"]["0"]["0"]);
             Assert.Equal("Chyba: nebyl zvolen přístroj", (string)Run(b, Text("", "VOLT?"))[0]["output"]["0"]["0"]);
             Assert.Equal("Chybný přístup!", (string)b.Service("Start", new { data = "[]", nonce = "1" + b.Nonce }));
         }
@@ -216,6 +217,8 @@ namespace agilent_test.Tests
             page = AddLabs(new DateTime(2042, 1, 1, 9, 0, 0), 30, 1);
             Assert.Contains("Čas je již obsazen jiným cvičením!", page.Html);
             Assert.Empty(page.Init("labs ="));
+            page = Browser.Login(NewUser(1), "pw").Get("admin/add_lab.aspx").Post("hf_startTime", "2042-01-02T08:00", "ddl_time", "30", "tb_count", "1", "btn_next", "x");
+            Assert.Equal("/admin/add_lab.aspx", page.Url.AbsolutePath);
         }
 
         [Fact]
@@ -235,7 +238,10 @@ namespace agilent_test.Tests
         {
             JArray added = AddLabs(new DateTime(2044, 1, 1, 8, 0, 0), 30, 2).Init("labs =");
             int keep = (int)added[0]["MereniID"], delete = (int)added[1]["MereniID"];
-            Browser b = Admin().Get("admin/show_labs.aspx");
+            Browser b = Browser.Login(NewUser(1), "pw").Get("admin/show_labs.aspx");
+            b.Post("__EVENTTARGET", "ctl00$content$gv_labs", "__EVENTARGUMENT", "Delete$" + RowOf(b, delete));
+            Assert.Contains("<td>" + delete + "</td>", b.Html);
+            b = Admin().Get("admin/show_labs.aspx");
             b.Post("__EVENTTARGET", "ctl00$content$gv_labs", "__EVENTARGUMENT", "Delete$" + RowOf(b, delete));
             Assert.DoesNotContain("<td>" + delete + "</td>", b.Html);
             Assert.Contains("<td>" + keep + "</td>", b.Get("admin/show_labs.aspx").Html);
@@ -246,8 +252,11 @@ namespace agilent_test.Tests
         public void Job14_UsersGrid_DeleteRemovesTheRowsUser()
         {
             string keep = NewUser(1), delete = NewUser(1);
-            Browser b = Admin().Get("admin/show_users.aspx");
+            Browser b = Browser.Login(keep, "pw").Get("admin/show_users.aspx");
             int id = int.Parse(Regex.Match(b.Html, "<td>(\\d+)</td><td>" + Regex.Escape(delete) + "</td>").Groups[1].Value);
+            b.Post("__EVENTTARGET", "ctl00$content$gv_users", "__EVENTARGUMENT", "Delete$" + RowOf(b, id));
+            Assert.Contains(delete, b.Html);
+            b = Admin().Get("admin/show_users.aspx");
             b.Post("__EVENTTARGET", "ctl00$content$gv_users", "__EVENTARGUMENT", "Delete$" + RowOf(b, id));
             Assert.DoesNotContain(delete, b.Html);
             Assert.Contains(keep, b.Get("admin/show_users.aspx").Html);
@@ -286,6 +295,7 @@ namespace agilent_test.Tests
             AddLabs(new DateTime(2045, 1, 1, 10, 0, 0), 60, 1);
             Assert.Contains("Čas je již obsazen", AddLabs(new DateTime(2045, 1, 1, 9, 30, 0), 60, 1).Html);
             Assert.Contains("Čas je již obsazen", AddLabs(new DateTime(2045, 1, 1, 10, 30, 0), 60, 1).Html);
+            Assert.Contains("Čas je již obsazen", AddLabs(new DateTime(2045, 1, 1, 9, 45, 0), 120, 1).Html);
             Assert.Single(AddLabs(new DateTime(2045, 1, 1, 9, 0, 0), 60, 1).Init("labs ="));
         }
     }
