@@ -28,9 +28,9 @@ namespace agilent_test.admin
         {
             if (!DataConn.checkRole(Session["User"].ToString(), 2))
                 return;
-            double count = System.Convert.ToDouble(ddl_time.SelectedValue.ToString());
+            double count = System.Convert.ToDouble(ddl_time.SelectedValue);
             double howMany = System.Convert.ToDouble(tb_count.Text);
-            string StartStamp = hf_startTime.Value.ToString();
+            string StartStamp = hf_startTime.Value;
             StartStamp = StartStamp.Replace("\"", "");
             StartStamp = StartStamp.Replace("Z", "");
             StartStamp = StartStamp.Replace("T", " ");

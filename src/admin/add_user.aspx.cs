@@ -30,7 +30,7 @@ namespace agilent_test.admin
 
             if (DataConn.checkRole(Session["User"].ToString(),2))
             {
-                string output = DataConn.addUser(tb_name.Text, tb_pass.Text, System.Convert.ToInt32(ddl_role.SelectedValue.ToString()));
+                string output = DataConn.addUser(tb_name.Text, tb_pass.Text, System.Convert.ToInt32(ddl_role.SelectedValue));
                 int a = 0;
                 if (int.TryParse(output, out a))
                 {

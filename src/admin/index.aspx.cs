@@ -17,7 +17,6 @@ namespace agilent_test.admin
         protected void Page_Load(object sender, EventArgs e)
         {
             DataConn = new lib.class_database();
-            DataConn = new lib.class_database();
             if (Session["DP"] != "logedin")
             {
                 Response.Redirect("../Default.aspx");

@@ -61,9 +61,9 @@ namespace agilent_test.admin
 
         protected void btn_next_Click(object sender, EventArgs e)
         {
-            string jdata = dataLab.Value.ToString();
+            string jdata = dataLab.Value;
             List<lib.oneLab> output = JsonConvert.DeserializeObject<List<lib.oneLab>>(jdata);
-            bool sentMail = System.Convert.ToBoolean(sendMail.Checked);
+            bool sentMail = sendMail.Checked;
             bool booked = true;
 
             foreach (lib.oneLab o in output) { 

@@ -85,7 +85,7 @@ namespace agilent_test.lib
             catch (COMException e)
             {
                 // V pripade vyjimky se vrati zprava vyjimky.
-                readResult = Convert.ToString(e.Message);
+                readResult = e.Message;
                 log = readResult;
             }
             // Navracena hodnota pro Front-end
@@ -142,8 +142,8 @@ namespace agilent_test.lib
 
             foreach (XmlNode device_node in device_nodes)
             {
-                ret.Add(new KeyValuePair<string, string>(device_node.SelectSingleNode("address").InnerText.ToString(),
-               device_node.SelectSingleNode("name").InnerText.ToString()));
+                ret.Add(new KeyValuePair<string, string>(device_node.SelectSingleNode("address").InnerText,
+               device_node.SelectSingleNode("name").InnerText));
             }
 
 
